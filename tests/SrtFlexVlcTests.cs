@@ -18,16 +18,26 @@ namespace SrtFlexVlc.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (Process process = Process.Start(info))
             {
-                var read = process.StandardOutput.ReadToEndAsync();
-                if (pressDialog)
+                try
                 {
-                    Process xdotool = Process.Start("timeout", "30 xdotool search --sync --name \"VLC was not found\" key --window %1 Return");
-                    xdotool.WaitForExit();
-                    Assert.Equal(0, xdotool.ExitCode);
+                    var read = process.StandardOutput.ReadToEndAsync();
+                    if (pressDialog)
+                    {
+                        Process xdotool = Process.Start("timeout", "30 xdotool search --sync --name \"VLC was not found\" key --window %1 Return");
+                        xdotool.WaitForExit();
+                        Assert.Equal(0, xdotool.ExitCode);
+                    }
+                    Assert.True(process.WaitForExit(30000) && read.Wait(30000));
+                    output = read.Result;
+                    return process.ExitCode;
                 }
-                Assert.True(process.WaitForExit(30000) && read.Wait(30000));
-                output = read.Result;
-                return process.ExitCode;
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
             }
         }
 
@@ -61,8 +71,10 @@ namespace SrtFlexVlc.Tests
         [Fact]
         public void ShowsErrorWhenVlcIsMissing()
         {
-            Assert.Equal(255, run(tempRegistry(), "srtflex://127.0.0.1:9000?passphrase=abc", out string output, true));
+            string registry = tempRegistry();
+            Assert.Equal(255, run(registry, "srtflex://127.0.0.1:9000?passphrase=abc", out string output, true));
             Assert.DoesNotContain("Executing VLC", output);
+            Directory.Delete(registry, true);
         }
 
         [Fact]
@@ -74,6 +86,7 @@ namespace SrtFlexVlc.Tests
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"\" type=\"string\">" + Path.Combine(Root, "stubs/vlc.exe") + "</value></values>");
             Assert.Equal(0, run(registry, "srtflex://127.0.0.1:9000?passphrase=abc", out string output));
             Assert.EndsWith("\nsrt://127.0.0.1:9000\n", output);
+            Directory.Delete(registry, true);
         }
     }
 }
