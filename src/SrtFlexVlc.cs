@@ -9,6 +9,7 @@ namespace SrtFlexVlc
 {
     static class Program
     {
+        static readonly string[] srtOptions = { "passphrase", "latency", "key-length", "chunk-size", "poll-timeout", "streamid" };
 
         [STAThread]
         static void Main(string[] args)
@@ -55,7 +56,11 @@ namespace SrtFlexVlc
             foreach (string p in param)
             {
                 
-                var paramdec = WebUtility.HtmlDecode(p).Split('=');
+                var paramdec = WebUtility.HtmlDecode(p).Split(new[] { '=' }, 2);
+                if (Array.IndexOf(srtOptions, paramdec[0]) == -1)
+                {
+                    continue;
+                }
                 paramstring += " " + quoteArgument("--" + paramdec[0]);
                 if (paramdec.Length == 2)
                 {

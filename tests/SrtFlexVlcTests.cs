@@ -51,8 +51,8 @@ namespace SrtFlexVlc.Tests
         [Fact]
         public void OpensStreamInVlc()
         {
-            Assert.Equal(0, run("stubs/registry", "\"srtflex://127.0.0.1:9000?passphrase=se cret\\\"x&latency=200&nocache\"", out string output));
-            Assert.EndsWith("Executing VLC: stubs/vlc.exe\n--passphrase\nse cret\"x\n--latency\n200\n--nocache\nsrt://127.0.0.1:9000\n", output);
+            Assert.Equal(0, run("stubs/registry", "\"srtflex://127.0.0.1:9000?passphrase=se cr=et\\\"x&latency=200&nocache\"", out string output));
+            Assert.EndsWith("Executing VLC: stubs/vlc.exe\n--passphrase\nse cr=et\"x\n--latency\n200\nsrt://127.0.0.1:9000\n", output);
         }
 
         [Theory]
